@@ -82,6 +82,23 @@ namespace Allabex.Budget.EODConvertors.Tests
         }
 
         [Fact]
+        public void ReadsLineEndingInQuoteAndQuotedLineBreak()
+        {
+            string htmlReport;
+            var doc = Convert(Header
+                + "1;1;1;t;4;b;6;7;8;9;10;11;\"12\"\r\n"
+                + "3;3;3;\"Счёт\r\nмногострочный\";4;b;6;7;8;9;10;11;13\r\n",
+                out htmlReport);
+            var rows = doc.Root.Elements().ToArray();
+
+            Assert.Equal(2, rows.Length);
+            Assert.Equal("\"12\"", rows[0].Element(Ns + "cdate_edit").Value);
+            Assert.Equal("3", rows[1].Element(Ns + "ogrn").Value);
+            Assert.Equal("\"Счёт многострочный\"", rows[1].Element(Ns + "typeaccount").Value);
+            Assert.Equal("13", rows[1].Element(Ns + "cdate_edit").Value);
+        }
+
+        [Fact]
         public void SchemaWithoutTargetNamespaceGivesNoNamespace()
         {
             var xsd = XDocument.Parse("<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema'><xs:element name='CORR' /></xs:schema>");

@@ -189,6 +189,16 @@ namespace Allabex.Budget.EODConvertors.convert_dict_gkh_corr
                                     inQuotes = true;
                                 }
                             }
+                            // ReadLine отбрасывает перевод строки: в кавычках он становится пробелом, иначе строка закончена
+                            if (inQuotes)
+                            {
+                                newLine = newLine + " ";
+                            }
+                            else if (newLine != "")
+                            {
+                                lines.Add(newLine);
+                                newLine = "";
+                            }
                         }
                     }
 
