@@ -53,6 +53,29 @@ namespace Allabex.Budget.EODConvertors.Tests
         }
 
         [Fact]
+        public void ReadsFileThatIsReadOnlyAndHeldOpenByAnotherProgram()
+        {
+            var path = Path.ChangeExtension(Path.GetTempFileName(), ".csv");
+            File.WriteAllText(path, Header + "1;2;3;4;5;6;7;8;9;10;11;12;13\r\n", Encoding.GetEncoding(1251));
+            try
+            {
+                using (new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    File.SetAttributes(path, FileAttributes.ReadOnly);
+                    string htmlReport;
+                    var doc = new EodConvertor().LoadToXDocFromXml(path, Xsd, new DataSet(), "", out htmlReport);
+
+                    Assert.Equal("1", doc.Root.Element(Ns + "DATA").Element(Ns + "ogrn").Value);
+                }
+            }
+            finally
+            {
+                File.SetAttributes(path, FileAttributes.Normal);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void RefusesFileThatIsNotCsv()
         {
             string htmlReport;

@@ -122,7 +122,7 @@ namespace Allabex.Budget.EODConvertors.convert_dict_gkh_corr
             var inQuotes = false;
             var LRCR = '0';
 
-            using (var fs = File.Open(path, FileMode.Open))
+            using (var fs = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var bs = new BufferedStream(fs))
                     using (var sr = new StreamReader(bs, enc))
                     {
