@@ -73,8 +73,8 @@ namespace Allabex.Budget.EODConvertors.convert_dict_gkh_corr
         public static String BaseUri(XDocument xsd)
         {
             //Получаем схему
-            var schemaSet = XmlSchema.Read(xsd.CreateReader(), null);
-            return schemaSet.TargetNamespace ?? "";
+            var schema = XmlSchema.Read(xsd.CreateReader(), null);
+            return schema.TargetNamespace ?? "";
         }
 
         /// <summary>
